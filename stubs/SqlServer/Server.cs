@@ -129,11 +129,11 @@ namespace SqlServer
                 w.Write(new byte[] { 0xE3, 8, 0, 7, 5 });
                 w.Write(Collation);
                 w.Write((byte)0);
-                byte[] name = Encoding.Unicode.GetBytes("SqlServer stand-in");
+                string name = "SqlServer stand-in";
                 w.Write((byte)0xAD);
-                w.Write((ushort)(10 + name.Length));
-                w.Write(new byte[] { 1, 0x74, 0x00, 0x00, 0x04, (byte)(name.Length / 2) });
-                w.Write(name);
+                w.Write((ushort)(10 + name.Length * 2));
+                w.Write(new byte[] { 1, 0x74, 0x00, 0x00, 0x04 });
+                WriteName(w, name);
                 w.Write(new byte[] { 16, 0, 0, 0 });
                 Done(w, 0xFD, 0, 0, 0);
             }
