@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -23,6 +24,7 @@ namespace SqlServer
 
         private readonly SqliteConnection Db = new SqliteConnection("Data Source=:memory:;Foreign Keys=True");
         private readonly Dictionary<string, string> Procs = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> Declared = new Dictionary<string, string>();
         private readonly TcpListener Listener;
 
         public int Port { get; }
@@ -45,10 +47,11 @@ namespace SqlServer
             Db.CreateFunction("MONTH", (string date) => DateTime.Parse(date).Month);
             foreach (string batch in Regex.Split(File.ReadAllText(scriptPath), @"^GO$", RegexOptions.Multiline))
             {
-                Match proc = Regex.Match(batch, @"^\s*CREATE PROCEDURE (\w+).*?\bAS\b(.*)$", RegexOptions.Singleline);
+                Match proc = Regex.Match(batch, @"^\s*CREATE PROCEDURE (\w+)(.*?)\bAS\b(.*)$", RegexOptions.Singleline);
                 if (proc.Success)
                 {
-                    Procs[proc.Groups[1].Value] = proc.Groups[2].Value;
+                    Procs[proc.Groups[1].Value] = proc.Groups[3].Value;
+                    Declared[proc.Groups[1].Value] = proc.Groups[2].Value;
                 }
                 else if (batch.Trim().Length > 0)
                 {
@@ -166,7 +169,9 @@ namespace SqlServer
                     at += isNull ? 0 : length;
                 }
                 string body;
-                ushort status = Procs.TryGetValue(name, out body) ? Run(w, body, parameters, 0xFF) : Error(w, "Could not find stored procedure '" + name + "'.");
+                ushort status = !Procs.TryGetValue(name, out body) ? Error(w, "Could not find stored procedure '" + name + "'.")
+                    : parameters.Keys.Any(p => !Regex.IsMatch(Declared[name], p + @"\b")) ? Error(w, "Procedure or function " + name + " has too many arguments specified.")
+                    : Run(w, body, parameters, 0xFF);
                 w.Write((byte)0x79);
                 w.Write(0);
                 Done(w, 0xFE, status, 0xE0, 0);

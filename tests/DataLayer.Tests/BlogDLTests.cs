@@ -7,15 +7,23 @@ using Xunit;
 
 namespace DataLayer
 {
-    // Each test gets its own stand-in for SQL Server, on a free port, with a new database from BlogSite.sql.
+    // Each test gets its own stand-in for SQL Server, on a free port, with a new database from BlogSite.sql,
+    // and one BlogDL for all its calls, as a caller keeps one.
     public class BlogDLTests
     {
         private readonly string Connection = "Data Source=127.0.0.1," + new SqlServer.Server(Path.Combine(AppContext.BaseDirectory, "BlogSite.sql"), 0).Port
             + ";Initial Catalog=BlogSite;User ID=sa;Password=x;Persist Security Info=True";
 
+        private readonly BlogDL Blog;
+
+        public BlogDLTests()
+        {
+            Blog = new BlogDL(Connection);
+        }
+
         private int AddEntry(string title)
         {
-            return new BlogDL(Connection).AddNewBlog("Body of " + title, title, "Sub of " + title);
+            return Blog.AddNewBlog("Body of " + title, title, "Sub of " + title);
         }
 
         private static int[] Ids(DataTable table)
@@ -27,11 +35,11 @@ namespace DataLayer
         public void AddNewBlogReturnsTheIdThatGetSingleEntryReads()
         {
             string body = new string('x', 7999);
-            int id = new BlogDL(Connection).AddNewBlog(body, "Title", "Sub");
+            int id = Blog.AddNewBlog(body, "Title", "Sub");
 
-            DataRow entry = new BlogDL(Connection).GetSingleEntry(id).Rows.Cast<DataRow>().Single();
+            DataRow entry = Blog.GetSingleEntry(id).Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { id, body, "Title", "Sub" }, entry.ItemArray.Take(4));
-            Assert.Empty(new BlogDL(Connection).GetSingleEntry(id + 1).Rows);
+            Assert.Empty(Blog.GetSingleEntry(id + 1).Rows);
         }
 
         [Fact]
@@ -40,8 +48,8 @@ namespace DataLayer
             int[] ids = Enumerable.Range(1, 6).Select(i => AddEntry("Entry " + i)).ToArray();
 
             int[] newest = ids.Skip(1).Reverse().ToArray();
-            Assert.Equal(newest, Ids(new BlogDL(Connection).GetLatest5Entries()));
-            Assert.Equal(newest, Ids(new BlogDL(Connection).GetLatest5EntriesForFeed()));
+            Assert.Equal(newest, Ids(Blog.GetLatest5Entries()));
+            Assert.Equal(newest, Ids(Blog.GetLatest5EntriesForFeed()));
         }
 
         [Fact]
@@ -49,14 +57,14 @@ namespace DataLayer
         {
             int first = AddEntry("First"), second = AddEntry("Second");
             AddEntry("Untagged");
-            int[] tags = new BlogDL(Connection).AddNewTags(new[] { "news", "csharp", "news" });
+            int[] tags = Blog.AddNewTags(new[] { "news", "csharp", "news" });
 
             Assert.Equal(tags[0], tags[2]);
-            Assert.True(new BlogDL(Connection).AssignTagToEntry(first, tags.Take(2).ToArray()));
-            Assert.True(new BlogDL(Connection).AssignTagToEntry(second, new[] { tags[0] }));
-            Assert.Equal(new[] { second, first }, Ids(new BlogDL(Connection).EntriesByTag("news")));
-            Assert.Equal(new[] { first }, Ids(new BlogDL(Connection).EntriesByTag("csharp")));
-            Assert.Equal(new[] { "news 2", "csharp 1" }, new BlogDL(Connection).GetTop60Tags().Rows.Cast<DataRow>().Select(row => row["Tag"] + " " + row["TagCount"]));
+            Assert.True(Blog.AssignTagToEntry(first, tags.Take(2).ToArray()));
+            Assert.True(Blog.AssignTagToEntry(second, new[] { tags[0] }));
+            Assert.Equal(new[] { second, first }, Ids(Blog.EntriesByTag("news")));
+            Assert.Equal(new[] { first }, Ids(Blog.EntriesByTag("csharp")));
+            Assert.Equal(new[] { "news 2", "csharp 1" }, Blog.GetTop60Tags().Rows.Cast<DataRow>().Select(row => row["Tag"] + " " + row["TagCount"]));
         }
 
         [Fact]
@@ -65,18 +73,19 @@ namespace DataLayer
             int first = AddEntry("First"), second = AddEntry("Second");
             DateTime now = DateTime.UtcNow;
 
-            DataRow month = new BlogDL(Connection).GetArchiveList().Rows.Cast<DataRow>().Single();
+            DataRow month = Blog.GetArchiveList().Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { now.Year, now.Month, 2 }, month.ItemArray);
-            Assert.Equal(new[] { second, first }, Ids(new BlogDL(Connection).EntriesByDate(now.AddDays(-1), now.AddDays(1))));
-            Assert.Empty(new BlogDL(Connection).EntriesByDate(now.AddDays(-3), now.AddDays(-2)).Rows);
+            Assert.Empty(Blog.GetTop60Tags().Rows);
+            Assert.Equal(new[] { second, first }, Ids(Blog.EntriesByDate(now.AddDays(-1), now.AddDays(1))));
+            Assert.Empty(Blog.EntriesByDate(now.AddDays(-3), now.AddDays(-2)).Rows);
         }
 
         [Fact]
         public void AssignTagToAMissingEntryFailsAndIsLogged()
         {
-            int[] tags = new BlogDL(Connection).AddNewTags(new[] { "news" });
+            int[] tags = Blog.AddNewTags(new[] { "news" });
 
-            Assert.False(new BlogDL(Connection).AssignTagToEntry(999, tags));
+            Assert.False(Blog.AssignTagToEntry(999, tags));
             using SqlConnection connection = new SqlConnection(Connection);
             connection.Open();
             using SqlDataReader logged = new SqlCommand("SELECT CaughtExceptionType, CaughtExceptionMessage FROM tblLoggedException", connection).ExecuteReader();
@@ -84,7 +93,7 @@ namespace DataLayer
             Assert.Equal(typeof(SqlException).FullName, logged.GetString(0));
             Assert.Contains("FOREIGN KEY constraint failed", logged.GetString(1));
             Assert.False(logged.Read());
-            Assert.True(new BlogDL(Connection).ConfirmArticleExistenceByID(999));
+            Assert.True(Blog.ConfirmArticleExistenceByID(999));
         }
     }
 }

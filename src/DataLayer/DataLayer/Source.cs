@@ -94,6 +94,7 @@ namespace DataLayer
                 Command.CommandText = "MIM_GetLatest5BlogEntries";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 DsBlog.tblBlogEntryDataTable ResultSet = new DsBlog.tblBlogEntryDataTable();
                 DataAdapter.SelectCommand = Command;
                 DataAdapter.Fill(ResultSet);
@@ -112,7 +113,9 @@ namespace DataLayer
                 Command.CommandText = "MIM_GetLatest5BlogEntriesForFeed";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 DataAdapter.SelectCommand = Command;
+                Results = new DataTable();
                 DataAdapter.Fill(Results);
 
                 return Results;
@@ -129,6 +132,7 @@ namespace DataLayer
                 Command.CommandText = "MIM_GetSingleEntry";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 Command.Parameters.Add("@SingleEntryID", SqlDbType.Int);
                 Command.Parameters["@SingleEntryID"].Value = singleEntryID;
                 DsBlog.tblBlogEntryDataTable ResultSet = new DsBlog.tblBlogEntryDataTable();
@@ -149,6 +153,7 @@ namespace DataLayer
                 Command.CommandText = "MIM_EntriesByTag";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 Command.Parameters.Add("@Tag", SqlDbType.VarChar, 50);
                 Command.Parameters["@Tag"].Value = entriesTag;
                 DsBlog.tblBlogEntryDataTable ResultSet = new DsBlog.tblBlogEntryDataTable();
@@ -169,7 +174,9 @@ namespace DataLayer
                 Command.CommandText = "MIM_GetArchiveList";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 DataAdapter.SelectCommand = Command;
+                Results = new DataTable();
                 DataAdapter.Fill(Results);
 
                 return Results;
@@ -186,7 +193,9 @@ namespace DataLayer
                 Command.CommandText = "MIM_GetTop60Tags";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 DataAdapter.SelectCommand = Command;
+                Results = new DataTable();
                 DataAdapter.Fill(Results);
 
                 return Results;
@@ -203,6 +212,7 @@ namespace DataLayer
                 Command.CommandText = "MIM_EntriesByDate";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 Command.Parameters.Add("@StartDate", SqlDbType.DateTime);
                 Command.Parameters.Add("@EndDate", SqlDbType.DateTime);
                 Command.Parameters["@StartDate"].Value = startDate;
@@ -229,6 +239,7 @@ namespace DataLayer
                 Command.CommandText = "MIM_AddBlogEntry";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 Command.Parameters.Add("@BlogEntryData", SqlDbType.VarChar, 8000);
                 Command.Parameters.Add("@BlogEntryTitle", SqlDbType.VarChar, 250);
                 Command.Parameters.Add("@BlogEntrySubTitle", SqlDbType.VarChar, 250);
@@ -257,7 +268,7 @@ namespace DataLayer
             }
             catch (Exception e)
             {
-                using (new ErrorLogger(e, Connection.ConnectionString)) { }
+                using (new ErrorLogger(e, ConnString)) { }
                 throw e;
             }
         }
@@ -271,6 +282,7 @@ namespace DataLayer
                 Command.CommandText = "MIM_AddTag";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 Command.Parameters.Add("@Tag", SqlDbType.VarChar, 50);
                 for (int i = 0; i < tags.Length; i++)
                 {
@@ -290,7 +302,7 @@ namespace DataLayer
             }
             catch (Exception e)
             {
-                using (new ErrorLogger(e, Connection.ConnectionString)) { }
+                using (new ErrorLogger(e, ConnString)) { }
                 throw e;
             }
         }
@@ -301,6 +313,7 @@ namespace DataLayer
                 Command.CommandText = "MIM_AssignTagToEntry";
                 Command.CommandType = CommandType.StoredProcedure;
                 Command.Connection = Connection;
+                Command.Parameters.Clear();
                 Command.Parameters.Add("@TagID", SqlDbType.Int);
                 Command.Parameters.Add("@EntryID", SqlDbType.Int);
 
@@ -323,7 +336,7 @@ namespace DataLayer
             }
             catch (Exception e)
             {
-                using (new ErrorLogger(e, Connection.ConnectionString)) { }
+                using (new ErrorLogger(e, ConnString)) { }
 
                 return false;
             }
