@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 
@@ -275,7 +276,7 @@ namespace DataLayer
 
         public int[] AddNewTags(string[] tags)
         {
-            System.Collections.Generic.List<int> TagIDs = new System.Collections.Generic.List<int>();
+            List<int> TagIDs = new List<int>();
             try
             {
 
