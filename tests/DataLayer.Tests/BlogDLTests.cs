@@ -11,14 +11,14 @@ namespace DataLayer
     // and one BlogDL for all its calls, as a caller keeps one.
     public class BlogDLTests
     {
-        private readonly string Connection = "Data Source=127.0.0.1," + new SqlServer.Server(Path.Combine(AppContext.BaseDirectory, "BlogSite.sql"), 0).Port
+        private readonly string ConnectionString = "Data Source=127.0.0.1," + new SqlServer.Server(Path.Combine(AppContext.BaseDirectory, "BlogSite.sql"), 0).Port
             + ";Initial Catalog=BlogSite;User ID=sa;Password=x;Persist Security Info=True";
 
         private readonly BlogDL Blog;
 
         public BlogDLTests()
         {
-            Blog = new BlogDL(Connection);
+            Blog = new BlogDL(ConnectionString);
         }
 
         private int AddEntry(string title)
@@ -86,7 +86,7 @@ namespace DataLayer
             int[] tags = Blog.AddNewTags(new[] { "news" });
 
             Assert.False(Blog.AssignTagToEntry(999, tags));
-            using SqlConnection connection = new SqlConnection(Connection);
+            using SqlConnection connection = new SqlConnection(ConnectionString);
             connection.Open();
             using SqlDataReader logged = new SqlCommand("SELECT CaughtExceptionType, CaughtExceptionMessage FROM tblLoggedException", connection).ExecuteReader();
             Assert.True(logged.Read());
