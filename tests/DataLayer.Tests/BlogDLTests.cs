@@ -12,7 +12,7 @@ namespace DataLayer
     public class BlogDLTests
     {
         private readonly string ConnectionString = "Data Source=127.0.0.1," + new SqlServer.Server(Path.Combine(AppContext.BaseDirectory, "BlogSite.sql"), 0).Port
-            + ";Initial Catalog=BlogSite;User ID=sa;Password=x;Persist Security Info=True";
+            + ";Initial Catalog=BlogSite;User ID=sa;Password=x";
 
         private readonly BlogDL Blog;
 
